@@ -161,7 +161,7 @@ namespace calvivio.dmp.vitale
         [DllImport(@"vitale\api_lec64.dll", EntryPoint = "Hn_LectureVitale")]
         static extern UInt16 Hn_LectureVitale_64(UInt16 sTempsAttente, IntPtr pcDataOut, out UInt32 puiLgDataOut, out UInt16 psEtatCarte, out UInt16 pusCodeErreur);
 
-        [DllImport(@"vitale\api_lec.dll", EntryPoint = "Lec_ListeLecteurs")]
+        [DllImport(@"vitale\api_lec64.dll", EntryPoint = "Lec_ListeLecteurs")]
         static extern UInt16 Lec_ListeLecteurs_64(char[] pcChemin, [In, Out] SInfosLecteur[] pListeLecteurs, out UInt16 pusNbLecteurs, out UInt16 pusCodeErreur);
         #endregion
 
@@ -184,9 +184,9 @@ namespace calvivio.dmp.vitale
                 err = Lec_ListeLecteurs(executableLocation.ToCharArray(), m_InfosLecteur, out usNbLecteurs, out usCodeErreur);
             }
             else {
-                Lec_ListeLecteurs(executableLocation.ToCharArray(), null, out usNbLecteurs, out usCodeErreur);
+                Lec_ListeLecteurs_64(executableLocation.ToCharArray(), null, out usNbLecteurs, out usCodeErreur);
                 m_InfosLecteur = new SInfosLecteur[usNbLecteurs];
-                err = Lec_ListeLecteurs(executableLocation.ToCharArray(), m_InfosLecteur, out usNbLecteurs, out usCodeErreur);
+                err = Lec_ListeLecteurs_64(executableLocation.ToCharArray(), m_InfosLecteur, out usNbLecteurs, out usCodeErreur);
             }
             return err;
         }
