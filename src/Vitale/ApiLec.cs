@@ -306,7 +306,7 @@ namespace calvivio.dmp.vitale
 
                         TimeSpan age = DateTime.Now.Subtract(dateCorrigée);
                         int years = age.Days / 365;
-                        if ((years < 16 && qualBenef == "0") || (years > 100 && qualBenef == "6")) {
+                        if ((years - 100 >= 16 && qualBenef == "0") || (years >= 100 && qualBenef == "6")) {
                             dateCorrigée = dateCorrigée.AddYears(100);
                         }
 

@@ -181,7 +181,7 @@ namespace calvivio.dmp.vitale
                     case 'ţ':
                     case 'Ţ':
                         {
-                            sSpecialConv = sSpecialConv + "Z";
+                            sSpecialConv = sSpecialConv + "T";
                             break;
                         }
 

@@ -122,13 +122,17 @@ namespace calvivio.dmp.vitale.tests
         public void LectureCarte_corrige_les_dates_de_naissance()
         {
             bool bCarteTestOuDemo;
-            Environment.SetEnvironmentVariable("VITALE_CARTE", Carte("dates.xml"));
+            // AAMM : le mois en cours, pour un nouveau-né
+            File.WriteAllText(Carte("dates_du_mois.xml"), File.ReadAllText(Carte("dates.xml")).Replace("AAMM", DateTime.Now.ToString("yyMM")));
+            Environment.SetEnvironmentVariable("VITALE_CARTE", Carte("dates_du_mois.xml"));
             m_ApiLec.Init();
             m_ApiLec.LectureCarte(out bCarteTestOuDemo);
 
             Assert.Equal("15121985", m_ApiLec.Beneficiaires[0].DateNaissanceCorrigée);     // 851415 : mois 14 ramené à 12
             Assert.Equal("28021985", m_ApiLec.Beneficiaires[1].DateNaissanceCorrigée);     // 850231 : jour ramené à la fin du mois
             Assert.Equal("15061985", m_ApiLec.Beneficiaires[2].DateNaissanceCorrigée);     // JJMMAAAA gardée
+            Assert.Equal("12032005", m_ApiLec.Beneficiaires[3].DateNaissanceCorrigée);     // assuré né en 2005, pas en 1905
+            Assert.Equal("01" + DateTime.Now.ToString("MMyyyy"), m_ApiLec.Beneficiaires[4].DateNaissanceCorrigée);     // enfant né ce mois-ci
         }
 
         [Fact]

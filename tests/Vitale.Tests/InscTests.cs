@@ -20,6 +20,7 @@ namespace calvivio.dmp.vitale.tests
         [InlineData("Cœlia",     "0038106800557595485452")]  // COELIA
         [InlineData("Weiß",      "0844496188595670902942")]  // WEIB
         [InlineData("Françoise", "0042710457085359778038")]  // FRANCOISE
+        [InlineData("Constanţa", "1188944359371809881668")]  // CONSTANTA
         public void Lettres_accentuees_et_speciales_ramenees_a_l_alphabet(string sPrenoms, string sInsc)
         {
             Assert.Equal(sInsc, Insc.CalculINSC(NIR, sPrenoms, "850615"));
