@@ -239,7 +239,7 @@ namespace calvivio.dmp.vitale
             idint = ulong.Parse(SHA256_Encrypt(identity).Substring(0, 16), System.Globalization.NumberStyles.HexNumber);
 
 
-            cleins = Convert.ToInt16(97 - ((ulong)(idint % 97)));
+            cleins = Convert.ToInt16(97 - (idint % 97));
 
             return (idint.ToString() + cleins.ToString().PadLeft(2).Replace(" ", "0")).PadLeft(22).Replace(" ", "0");
         }
