@@ -248,9 +248,9 @@ namespace calvivio.dmp.vitale
             UInt16 usCodeErreur;
 
             UInt32 uiLgDataOut;
-            UInt32 pLgBuf = 200 * 1024;
+            UInt32 uiLgBuf = 200 * 1024;
 
-            IntPtr pPtrBufIn = Marshal.AllocHGlobal((int) pLgBuf);
+            IntPtr pPtrBufIn = Marshal.AllocHGlobal((int) uiLgBuf);
             bCarteTestOuDemo = false;
 
             UInt16 usEtat;
@@ -340,9 +340,9 @@ namespace calvivio.dmp.vitale
             UInt16 usCodeErreur;
 
             UInt32 uiLgDataOut;
-            UInt32 pLgBuf = 200 * 1024;
+            UInt32 uiLgBuf = 200 * 1024;
 
-            IntPtr pPtrBufIn = Marshal.AllocHGlobal((int) pLgBuf);
+            IntPtr pPtrBufIn = Marshal.AllocHGlobal((int) uiLgBuf);
             bCarteTestOuDemo = false;
 
             UInt16 usEtat;
