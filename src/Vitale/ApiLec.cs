@@ -174,7 +174,7 @@ namespace calvivio.dmp.vitale
             UInt16 usCodeErreur = 0;
             UInt16 err = 0;
 
-            //en fonction du process dfinir le bon chemin 
+            //en fonction du process définir le bon chemin 
             string executableLocation = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Vitale\\";
 
             if (false == Environment.Is64BitProcess) { 
@@ -198,7 +198,7 @@ namespace calvivio.dmp.vitale
             UInt16 usCodeErreur;
             UInt16 err = 0;
             
-            //en fonction du process dfinir le bon chemin 
+            //en fonction du process définir le bon chemin 
             string executableLocation = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Vitale\\";
 
             if (false == Environment.Is64BitProcess) { 
